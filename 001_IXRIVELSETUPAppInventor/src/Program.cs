@@ -140,6 +140,13 @@ namespace IXRIVEL.SETUP.AppInventor
 
         static void LogThis(string LogEntry)
         {
+            try
+            {
+                File.AppendAllText(Path.Combine(Path.GetTempPath(), Assembly.GetExecutingAssembly().GetName().Name + ".log"), LogEntry + Environment.NewLine);
+            }
+            catch
+            {
+            }
         }
 
         static void doInstall()

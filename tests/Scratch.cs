@@ -51,11 +51,11 @@ namespace AppInventor.Tests
             }
         }
 
-        /// <summary>The lines the stand-ins wrote in a folder, once they hold the text looked for.</summary>
-        public static string StandIns(string folder, string awaited)
+        /// <summary>The lines the stand-ins wrote in a folder, once they hold all the texts looked for.</summary>
+        public static string StandIns(string folder, params string[] awaited)
         {
             string log = Path.Combine(folder, "stand-ins.log");
-            for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains(awaited)); i++)
+            for (int i = 0; i < 100 && !(File.Exists(log) && Array.TrueForAll(awaited, File.ReadAllText(log).Contains)); i++)
                 Thread.Sleep(100);
             return File.Exists(log) ? File.ReadAllText(log) : "";
         }

@@ -26,6 +26,15 @@ namespace AppInventor.Tests
         }
 
         [Fact]
+        public void AnArgumentWithSpacesStaysOneArgument()
+        {
+            // The stand-in joins its arguments with one space, so an argument split at its spaces
+            // would lose one of the two.
+            Ears("\"" + folder + "/commands-for-Appinventor\\adb.exe\" install \"" + folder + "/My  Apps/app.apk\"");
+            Assert.Equal("adb.exe install " + folder + "/My  Apps/app.apk\n", Scratch.StandIns(folder, "adb.exe"));
+        }
+
+        [Fact]
         public void StartsNothingOutsideTheCommandsFolder()
         {
             Ears("\"" + folder + "/other\\adb.exe\" devices");

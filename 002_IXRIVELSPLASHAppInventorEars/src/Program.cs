@@ -13,7 +13,8 @@ namespace IXRIVEL.SPLASH.AppInventor.Ears
                 String strCommand = string.Empty;
                 foreach ( String arg in args) {
                   if (arg != "/c") {
-                    strCommand += (arg + " ");
+                    // An argument after the program's path keeps its spaces inside quotes.
+                    strCommand += ((strCommand.Contains("commands-for-Appinventor") && arg.Contains(" ")) ? "\"" + arg + "\" " : arg + " ");
                   }
                 }
                 if (strCommand.Contains("commands-for-Appinventor")) {

@@ -63,6 +63,25 @@ namespace AppInventor.Tests
         }
 
         [Fact]
+        public void AFileThatIsThereButLockedThrowsInsteadOfReadingAsEmpty()
+        {
+            string beside = Path.ChangeExtension(typeof(SettingsTests).Assembly.Location, "settings.xml");
+            File.WriteAllText(file, "<settings><connectmode>device</connectmode></settings>");
+            File.Copy(file, beside, true);
+            try
+            {
+                using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    Assert.Throws<IOException>(() => new Settings(file));
+                using (new FileStream(beside, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    Assert.Throws<IOException>(() => new Settings());
+            }
+            finally
+            {
+                File.Delete(beside);
+            }
+        }
+
+        [Fact]
         public void AValueThatIsNotABoolOrIntThrows()
         {
             File.WriteAllText(file, "<settings><a>yes</a></settings>");

@@ -32,13 +32,14 @@ namespace XMLSettings
         /// </remarks>
         public Settings()
         {
-            // A missing or malformed file is not an error: any load failure leaves an empty
-            // settings root, and the next save overwrites the file.
+            // A missing or malformed file is not an error: it leaves an empty settings root, and
+            // the next save overwrites the file. A file that exists but can't be read, such as
+            // one locked by another program, throws, so its settings aren't overwritten.
             try
             {
                 xmlDocument.Load(documentPath);
             }
-            catch
+            catch (Exception ex) when (ex is XmlException || !System.IO.File.Exists(documentPath))
             {
                 xmlDocument.LoadXml("<settings></settings>");
             }
@@ -56,7 +57,7 @@ namespace XMLSettings
             {
                 xmlDocument.Load(documentPath);
             }
-            catch
+            catch (Exception ex) when (ex is XmlException || !System.IO.File.Exists(documentPath))
             {
                 xmlDocument.LoadXml("<settings></settings>");
             }

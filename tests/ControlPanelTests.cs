@@ -74,7 +74,7 @@ namespace AppInventor.Tests
         }
 
         [Fact]
-        public void FirefoxIsUsedWhenPreferredAndChromeWithoutADefaultBrowser()
+        public void FirefoxIsUsedWhenPreferredWithADefaultBrowserOrWhenChromeIsAbsent()
         {
             File.Copy(Path.Combine(Scratch.Stubs, "browser"), Path.Combine(host, "firefox"), true);
             RegistryKey clients = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Clients\StartMenuInternet", true);
@@ -88,11 +88,17 @@ namespace AppInventor.Tests
                 clients.DeleteValue("");
                 OpenWebsite("weblink/websiteURL", Url, "weblink/preferredbrowser", "firefox");
                 Assert.Equal("browser " + Url + "\n", Scratch.StandIns(host, Url));
+
+                clients.DeleteSubKeyTree("Google Chrome");
+                OpenWebsite("weblink/websiteURL", Url);
+                Assert.Equal("firefox " + Url + "\n", Scratch.StandIns(host, Url));
             }
             finally
             {
                 clients.SetValue(null, "Google Chrome");
                 clients.DeleteSubKeyTree("FIREFOX.EXE");
+                using (RegistryKey command = clients.CreateSubKey(@"Google Chrome\shell\open\command"))
+                    command.SetValue(null, Path.Combine(Scratch.Stubs, "browser"));
             }
         }
 
@@ -101,7 +107,10 @@ namespace AppInventor.Tests
         {
             File.WriteAllText(Path.Combine(host, @"AppInventor/commands-for-Appinventor/extras/Appinventor-emulator-data"), "template data");
             File.Delete(card);
-            Open().PerformClick();
+            Button start = Open();
+            start.PerformClick();
+            // No starter is laid out here, so the launch fails and the button is offered again.
+            Assert.True(start.Enabled);
             Assert.Equal("template data", File.ReadAllText(Path.Combine(working, "Appinventor-emulator-data")));
             string calls = Scratch.StandIns(host, "mksdcard.exe");
             Assert.Contains("mksdcard.exe 64M " + card + "\n", calls);

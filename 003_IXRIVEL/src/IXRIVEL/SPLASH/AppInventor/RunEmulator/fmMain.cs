@@ -162,8 +162,8 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 		
 		void btnStartEmu_Click(object sender, EventArgs e)
 		{
-			// The button stays disabled until the emulator exits. In Device mode it is re-enabled
-			// as soon as the connection restarts.
+			// The button stays disabled until the emulator exits or fails to start. In Device mode
+			// it is re-enabled as soon as the connection restarts.
 			btnStartEmu.Enabled = false;
 			// Any connect mode other than Device starts the emulator.
 			if (opt_connectmode != Connect_Mode.Device)
@@ -381,6 +381,7 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 					}
 					catch (Exception ex)
 					{
+						UpdatebtnStartEmu(true);
 						WriteLogEntry(string.Format("Error: {0} occurred when launching emulator: {1} {2}", ex.Message, _Emu.StartInfo.FileName, _Emu.StartInfo.Arguments), LogLevel.Error);
 					}
 				}
@@ -686,13 +687,13 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 			catch
 			{
 				// When the default browser cannot be read, the preference is reset, which then
-				// falls back to Chrome below.
+				// falls back to Chrome below, or to Firefox where Chrome is absent.
 				opt_PreferredBrowser = Preferred_Browser.None;
 			}
 
 			// Select default or preferred browser
 			if (opt_PreferredBrowser == Preferred_Browser.None)
-				opt_PreferredBrowser = Preferred_Browser.Chrome;
+				opt_PreferredBrowser = (HasChrome | !HasFirefox) ? Preferred_Browser.Chrome : Preferred_Browser.Firefox;
 			if (opt_PreferredBrowser == Preferred_Browser.Chrome)
 			{
 				if (HasChrome)

@@ -546,6 +546,7 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 						try
 						{
 							MAKESDCARD.Start();
+							MAKESDCARD.WaitForExit();
 						}
 						catch (Exception ex)
 						{

@@ -14,7 +14,7 @@ namespace IXRIVEL.SPLASH.AppInventor.Ears
                 foreach ( String arg in args) {
                   if (arg != "/c") {
                     // An argument after the program's path keeps its spaces inside quotes.
-                    strCommand += ((strCommand.Contains("commands-for-Appinventor") && arg.Contains(" ")) ? "\"" + arg + "\" " : arg + " ");
+                    strCommand += (((strCommand.Contains("commands-for-Appinventor") && arg.Contains(" ")) ? "\"" + arg + "\"" : arg) + " ");
                   }
                 }
                 if (strCommand.Contains("commands-for-Appinventor")) {

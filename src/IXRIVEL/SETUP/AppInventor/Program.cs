@@ -25,8 +25,7 @@ namespace IXRIVEL.SETUP.AppInventor
                 LogThis("Checking command line arguments");
                 foreach (string argument in args)
                 {
-                    string thisArg = argument;
-                    thisArg = thisArg.Trim();
+                    string thisArg = argument.Trim();
 
                     LogThis("Found: " + thisArg);
                     // Each argument overwrites both flags, so only the first recognised argument
@@ -90,7 +89,7 @@ namespace IXRIVEL.SETUP.AppInventor
                     catch
                     {
                     }
-                };
+                }
 
                 // Is install
                 if (doInstallFlag)
@@ -103,7 +102,7 @@ namespace IXRIVEL.SETUP.AppInventor
                     catch
                     {
                     }
-                };
+                }
 
 
             }
@@ -158,15 +157,12 @@ namespace IXRIVEL.SETUP.AppInventor
                 //
                 // Initialize variables
                 //
-                string fullPackagePath = string.Empty;
-                string fullAppInventorPath = string.Empty;
-
-                fullPackagePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string fullPackagePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 LogThis("PKG_PATH: " + fullPackagePath);
 
                 // The install folder ends in a backslash. doFileCopy relies on that for its prefix
                 // swap. On 32-bit Windows ProgramFilesX86 gives the ordinary Program Files folder.
-                fullAppInventorPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"AppInventor\");
+                string fullAppInventorPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"AppInventor\");
                 LogThis("AI_PATH: " + fullAppInventorPath);
 
                 //
@@ -177,15 +173,15 @@ namespace IXRIVEL.SETUP.AppInventor
                 LogThis("Installing:  - HKLM");
                 // The 32-bit registry view is opened explicitly, so the same keys are used
                 // whichever bitness the process runs as.
-                using (RegistryKey srkwx = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE", true))
+                using (RegistryKey softwareKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE", true))
                 {
                     try
                     {
                         // With false, a missing key is not an error. Both deletes share one try,
                         // so if the first throws (for example, the key has subkeys), the second is
                         // skipped.
-                        srkwx.DeleteSubKey("AppInventor Setup", false);
-                        srkwx.DeleteSubKey(@"Wow6432Node\AppInventor Setup", false);
+                        softwareKey.DeleteSubKey("AppInventor Setup", false);
+                        softwareKey.DeleteSubKey(@"Wow6432Node\AppInventor Setup", false);
                     }
                     catch
                     {
@@ -193,12 +189,12 @@ namespace IXRIVEL.SETUP.AppInventor
                 }
 
                 LogThis("Installing:  - HKCU");
-                using (RegistryKey srkwx = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).OpenSubKey("SOFTWARE", true))
+                using (RegistryKey softwareKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).OpenSubKey("SOFTWARE", true))
                 {
                     try
                     {
-                        srkwx.DeleteSubKey("AppInventor Setup", false);
-                        srkwx.DeleteSubKey(@"Wow6432Node\AppInventor Setup", false);
+                        softwareKey.DeleteSubKey("AppInventor Setup", false);
+                        softwareKey.DeleteSubKey(@"Wow6432Node\AppInventor Setup", false);
                     }
                     catch
                     {
@@ -214,15 +210,15 @@ namespace IXRIVEL.SETUP.AppInventor
                 // If HKLM SOFTWARE cannot be opened for writing, CreateSubKey throws outside the
                 // inner try. Control then goes to the outer catch and every later install step is
                 // skipped, so the tool needs administrative rights.
-                using (RegistryKey srkwx = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE", true))
+                using (RegistryKey softwareKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE", true))
                 {
-                    using (RegistryKey hkwx = srkwx.CreateSubKey("AppInventor Setup"))
+                    using (RegistryKey setupKey = softwareKey.CreateSubKey("AppInventor Setup"))
                     {
                         try
                         {
                             // The stored Path keeps the trailing backslash from
                             // fullAppInventorPath.
-                            hkwx.SetValue("Path", fullAppInventorPath, RegistryValueKind.String);
+                            setupKey.SetValue("Path", fullAppInventorPath, RegistryValueKind.String);
                         }
                         catch
                         {
@@ -377,11 +373,11 @@ namespace IXRIVEL.SETUP.AppInventor
                 // To allow for recursive copy of sub-directories
                 foreach (string file in Directory.GetFiles(dir, "*"))
                 {
-                    var destination1 = file.Replace(sourcedirectory, destinationdirectory);
-                    LogThis("Copying File: [" + file + "] to [" + destination1 + "]");
+                    var fileDestination = file.Replace(sourcedirectory, destinationdirectory);
+                    LogThis("Copying File: [" + file + "] to [" + fileDestination + "]");
                     try
                     {
-                        File.Copy(file, destination1, true);
+                        File.Copy(file, fileDestination, true);
                     }
                     catch
                     {
@@ -399,12 +395,10 @@ namespace IXRIVEL.SETUP.AppInventor
                 //
                 // Initialize variables
                 //
-                string fullPackagePath = string.Empty;
-                string fullAppInventorPath = string.Empty;
-                fullPackagePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string fullPackagePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 LogThis("PKG_PATH: " + fullPackagePath);
 
-                fullAppInventorPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"AppInventor\");
+                string fullAppInventorPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"AppInventor\");
                 LogThis("AI_PATH: " + fullAppInventorPath);
 
                 //
@@ -430,11 +424,11 @@ namespace IXRIVEL.SETUP.AppInventor
                 LogThis("Uninstalling: Removing ARP registry entry");
                 // Deleting this key removes the Programs and Features entry from the 32-bit
                 // uninstall view.
-                using (RegistryKey srkwx = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", true))
+                using (RegistryKey uninstallKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", true))
                 {
                     try
                     {
-                        srkwx.DeleteSubKey("AppInventor Setup", false);
+                        uninstallKey.DeleteSubKey("AppInventor Setup", false);
                     }
                     catch
                     {
@@ -446,12 +440,12 @@ namespace IXRIVEL.SETUP.AppInventor
                 LogThis("Uninstalling:  - HKLM");
                 // This mirrors the install-time cleanup: both names are removed under HKLM and
                 // HKCU, and a missing key is not an error.
-                using (RegistryKey srkwx = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE", true))
+                using (RegistryKey softwareKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE", true))
                 {
                     try
                     {
-                        srkwx.DeleteSubKey("AppInventor Setup", false);
-                        srkwx.DeleteSubKey(@"Wow6432Node\AppInventor Setup", false);
+                        softwareKey.DeleteSubKey("AppInventor Setup", false);
+                        softwareKey.DeleteSubKey(@"Wow6432Node\AppInventor Setup", false);
                     }
                     catch
                     {
@@ -459,12 +453,12 @@ namespace IXRIVEL.SETUP.AppInventor
                 }
 
                 LogThis("Uninstalling:  - HKCU");
-                using (RegistryKey srkwx = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).OpenSubKey("SOFTWARE", true))
+                using (RegistryKey softwareKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32).OpenSubKey("SOFTWARE", true))
                 {
                     try
                     {
-                        srkwx.DeleteSubKey("AppInventor Setup", false);
-                        srkwx.DeleteSubKey(@"Wow6432Node\AppInventor Setup", false);
+                        softwareKey.DeleteSubKey("AppInventor Setup", false);
+                        softwareKey.DeleteSubKey(@"Wow6432Node\AppInventor Setup", false);
                     }
                     catch
                     {

@@ -19,13 +19,10 @@ namespace IXRIVEL.SPLASH.AppInventor.Ears
                 }
                 if (strCommand.Contains("commands-for-Appinventor")) {
 
-                    String path = string.Empty;
-                    String arguments = string.Empty;
-
                     // specific to the apk bundling request 
                     int index = strCommand.IndexOf(" ",strCommand.IndexOf("\\",strCommand.IndexOf ( "commands-for-Appinventor" ) ));
-                    path = strCommand.Substring(0, index);
-                    arguments = strCommand.Substring(index+1);
+                    String path = strCommand.Substring(0, index);
+                    String arguments = strCommand.Substring(index+1);
 
                     // -- /c output
                     Console.Error.WriteLine("EARS: --> Request recieved to run a program:");

@@ -10,8 +10,8 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
     {
         Always = 1,
         Error = 5,
-        Warning = 0x0A,
-        Information = 0x14,
+        Warning = 10,
+        Information = 20,
         MajorEvents = 50,
         MinorEvents = 100,
         Verbose = 200

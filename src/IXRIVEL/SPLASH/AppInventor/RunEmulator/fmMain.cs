@@ -367,11 +367,10 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 						// Hide emulator window
 						try
 						{
-							IntPtr hWnd;
 							// The window is looked up by a title equal to the full emulator.exe
 							// path. If no window matches, the handle is zero and hiding it does
 							// nothing.
-							hWnd = FindWindow(IntPtr.Zero, AppInventorEmulatorPath + "emulator.exe");
+							IntPtr hWnd = FindWindow(IntPtr.Zero, AppInventorEmulatorPath + "emulator.exe");
 							ShowWindowAsync(hWnd, SW_HIDE);
 						}
 						catch
@@ -408,20 +407,20 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 		{
 			// Kill app inventor connection
 			WriteLogEntry("  Terminate aistarter", LogLevel.Verbose);
-			Process EXITWIZARD = new Process();
-			EXITWIZARD.StartInfo.FileName = "TASKKILL";
-			EXITWIZARD.StartInfo.Arguments = "/F /T /IM aistarter.exe";
-			EXITWIZARD.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-			EXITWIZARD.Start();
-			EXITWIZARD.WaitForExit();
+			Process TASKKILL = new Process();
+			TASKKILL.StartInfo.FileName = "TASKKILL";
+			TASKKILL.StartInfo.Arguments = "/F /T /IM aistarter.exe";
+			TASKKILL.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+			TASKKILL.Start();
+			TASKKILL.WaitForExit();
 			WriteLogEntry("  Terminate adb", LogLevel.Verbose);
 			// The same Process object is reused. Start launches a new process with the updated
 			// StartInfo.
-			EXITWIZARD.StartInfo.FileName = "TASKKILL";
-			EXITWIZARD.StartInfo.Arguments = "/F /T /IM adb.exe";
-			EXITWIZARD.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-			EXITWIZARD.Start();
-			EXITWIZARD.WaitForExit();
+			TASKKILL.StartInfo.FileName = "TASKKILL";
+			TASKKILL.StartInfo.Arguments = "/F /T /IM adb.exe";
+			TASKKILL.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+			TASKKILL.Start();
+			TASKKILL.WaitForExit();
 			
 			// Launch app inventor connection
 			WriteLogEntry("  Launch aistarter", LogLevel.Verbose);
@@ -501,21 +500,21 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 		{
 			try
 			{
-				Process EXITWIZARD = new Process();
-				EXITWIZARD.StartInfo.FileName = "TASKKILL";
-				EXITWIZARD.StartInfo.Arguments = "/F /T /IM aistarter.exe";
-				EXITWIZARD.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-				EXITWIZARD.Start();
+				Process TASKKILL = new Process();
+				TASKKILL.StartInfo.FileName = "TASKKILL";
+				TASKKILL.StartInfo.Arguments = "/F /T /IM aistarter.exe";
+				TASKKILL.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+				TASKKILL.Start();
 				Process ADB = new Process();
 				ADB.StartInfo.FileName = AppInventorEmulatorPath + "adb.exe";
 				ADB.StartInfo.Arguments = "kill-server";
 				ADB.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 				ADB.Start();
-				EXITWIZARD.StartInfo.FileName = "TASKKILL";
-				EXITWIZARD.StartInfo.Arguments = "/F /T /IM adb.exe";
-				EXITWIZARD.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-				EXITWIZARD.Start();
-				EXITWIZARD.WaitForExit(3000);
+				TASKKILL.StartInfo.FileName = "TASKKILL";
+				TASKKILL.StartInfo.Arguments = "/F /T /IM adb.exe";
+				TASKKILL.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+				TASKKILL.Start();
+				TASKKILL.WaitForExit(3000);
 			}
 			catch
 			{
@@ -583,13 +582,13 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 		{
 			try
 			{
-				Process PREINI = new Process();
-				PREINI.StartInfo.FileName = BrowserPath;
+				Process BROWSER = new Process();
+				BROWSER.StartInfo.FileName = BrowserPath;
 				// The URL is passed as a command-line argument to the browser executable taken
 				// from the registry.
-				PREINI.StartInfo.Arguments = opt_websiteURL;
-				PREINI.StartInfo.UseShellExecute = true;
-				PREINI.Start();
+				BROWSER.StartInfo.Arguments = opt_websiteURL;
+				BROWSER.StartInfo.UseShellExecute = true;
+				BROWSER.Start();
 			}
 			catch
 			{
@@ -660,7 +659,7 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 				BrowserPath_Chrome = (string)(chromeBaseKey.OpenSubKey(@"shell\open\command").GetValue(null));
 				// This is only reached when the command value was read, so HasChrome also means
 				// the key had a shell\open\command subkey.
-				HasChrome = !(chromeBaseKey == null);
+				HasChrome = chromeBaseKey != null;
 			}
 			catch
 			{
@@ -671,7 +670,7 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 			{
 				RegistryKey firefoxBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Clients\StartMenuInternet\FIREFOX.EXE"); 
 				BrowserPath_FireFox = (string)(firefoxBaseKey.OpenSubKey(@"shell\open\command").GetValue(null));
-				HasFirefox = !(firefoxBaseKey == null);
+				HasFirefox = firefoxBaseKey != null;
 			}
 			catch
 			{
@@ -726,7 +725,7 @@ namespace IXRIVEL.SPLASH.AppInventor.RunEmulator
 			}
 
 			// Only Chrome or Firefox count as valid. A user default browser alone does not.
-			HasValidBrowser = (HasChrome ? true : HasFirefox);
+			HasValidBrowser = HasChrome | HasFirefox;
 			
 			if (HasValidBrowser == false && opt_ignorebrowservalidation == false)
 			{
